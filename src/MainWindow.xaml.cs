@@ -497,6 +497,8 @@ public partial class MainWindow : Window
         Opacity = _configService.Config.Opacity / 100.0;
         _reminder.ReminderHour = _configService.Config.TodayReminderHour;
         _reminder.ReminderMinute = _configService.Config.TodayReminderMinute;
+        _reminder.WeekReminderHour = _configService.Config.WeekReminderHour;
+        _reminder.WeekReminderMinute = _configService.Config.WeekReminderMinute;
         // The week reminder takes a DayOfWeek, converted by the config service from its stored day
         // string.
         _reminder.WeekReminderDay = _configService.GetWeekReminderDayOfWeek();
@@ -645,9 +647,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Ends with FocusList so keys go straight to list navigation after a restore.
+    /// Ends with FocusList so keys go straight to list navigation after a restore. App calls it
+    /// too when a reminder toast is clicked.
     /// </summary>
-    private void RestoreFromTray()
+    internal void RestoreFromTray()
     {
         Show();
         WindowState = WindowState.Normal;
@@ -1736,11 +1739,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        // In normal mode Up and Down always move the list cursor and refocus the list, wherever
-        // focus was.
-        if (e.Key == Key.Up) { if (_vm.MoveCursorUp()) { RenderDisplay(); ScrollToSelected(); } FocusList(); e.Handled = true; return; }
-        if (e.Key == Key.Down) { if (_vm.MoveCursorDown()) { RenderDisplay(); ScrollToSelected(); } FocusList(); e.Handled = true; return; }
-
         if (InputBox.IsFocused)
         {
             // Tag popup navigation
@@ -1765,6 +1763,11 @@ public partial class MainWindow : Window
             }
             return;
         }
+
+        // With the list focused, Up and Down move the list cursor; in InputBox they were taken
+        // above by the tag popup or the input history.
+        if (e.Key == Key.Up) { if (_vm.MoveCursorUp()) { RenderDisplay(); ScrollToSelected(); } FocusList(); e.Handled = true; return; }
+        if (e.Key == Key.Down) { if (_vm.MoveCursorDown()) { RenderDisplay(); ScrollToSelected(); } FocusList(); e.Handled = true; return; }
 
         // With the list focused, Escape clears search before sort, one per press.
         if (e.Key == Key.Escape)
@@ -2328,7 +2331,7 @@ public partial class MainWindow : Window
                 break;
             case "weekTime":
                 if (TryParseTime(text, out int wh, out int wm))
-                { _configService.SetWeekReminder(wh, wm); HideConfirm(); RenderConfigScreen(); ShowAutoHideMessage($"✅ WEEK通知: {wh:D2}:{wm:D2}"); }
+                { _configService.SetWeekReminder(wh, wm); _reminder.WeekReminderHour = wh; _reminder.WeekReminderMinute = wm; HideConfirm(); RenderConfigScreen(); ShowAutoHideMessage($"✅ WEEK通知: {wh:D2}:{wm:D2}"); }
                 else { ShowConfirm("HH:MM形式で入力: "); return; }
                 break;
             case "fontSize":

@@ -1,8 +1,8 @@
 /*
- * Decides on each call whether to send reminders. Only within the configured hour and minute does
- * it send the TODAY reminder at most once per day, and the WEEK reminder at most once on the
- * configured weekday. The last-sent dates stop repeats when Check runs more than once during that
- * minute.
+ * Decides on each call whether to send reminders. Within the TODAY hour and minute it sends the
+ * TODAY reminder at most once per day, and within the WEEK hour and minute on the configured
+ * weekday it sends the WEEK reminder at most once that day. The last-sent dates stop repeats when
+ * Check runs more than once during a minute.
  */
 using System;
 using System.Linq;
@@ -25,6 +25,8 @@ public class ReminderService
     public int ReminderHour { get; set; } = 17;
     public int ReminderMinute { get; set; } = 0;
     public DayOfWeek WeekReminderDay { get; set; } = DayOfWeek.Friday;
+    public int WeekReminderHour { get; set; } = 17;
+    public int WeekReminderMinute { get; set; } = 0;
 
     public ReminderService(DatabaseHelper db)
     {
@@ -34,13 +36,15 @@ public class ReminderService
 
     /// <summary>
     /// リマインドチェック（1分ごと呼ばれる）
-    /// 指定時刻の1分間だけ通知を送信
+    /// 各指定時刻の1分間だけ通知を送信
     /// </summary>
     public void Check()
     {
         var now = DateTime.Now;
-        // If Check is not called during that exact minute, that day's reminder does not fire.
-        if (now.Hour != ReminderHour || now.Minute != ReminderMinute)
+        // If Check is not called during the exact minute, that day's reminder does not fire.
+        bool todayTime = now.Hour == ReminderHour && now.Minute == ReminderMinute;
+        bool weekTime = now.DayOfWeek == WeekReminderDay && now.Hour == WeekReminderHour && now.Minute == WeekReminderMinute;
+        if (!todayTime && !weekTime)
             return;
 
         var today = DateTime.Today;
@@ -48,7 +52,7 @@ public class ReminderService
         var tasks = _db.GetAllTasks();
 
         // TODAY通知
-        if (_lastTodayNotifyDate != today)
+        if (todayTime && _lastTodayNotifyDate != today)
         {
             // The list is read again on each call so it reflects tasks completed since the last
             // call.
@@ -63,7 +67,7 @@ public class ReminderService
         }
 
         // WEEK通知（指定曜日のみ）
-        if (now.DayOfWeek == WeekReminderDay && _lastWeekNotifyDate != today)
+        if (weekTime && _lastWeekNotifyDate != today)
         {
             var weekPending = tasks.Where(t => t.Category == "WEEK" && !t.IsCompleted).ToList();
             if (weekPending.Count > 0)
