@@ -29,7 +29,7 @@ public class DatabaseHelper
     {
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "tsk");
         Directory.CreateDirectory(dir);
-        _connectionString = $"Data Source={Path.Combine(dir, "tsk.db")}";
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(dir, "tsk.db") }.ToString();
 
         Execute(@"CREATE TABLE IF NOT EXISTS tasks (
             id INTEGER PRIMARY KEY AUTOINCREMENT,
