@@ -1482,9 +1482,9 @@ public partial class MainWindow : Window
     private void RenderScrollbar()
     {
         ScrollbarPanel.Children.Clear();
-        // In help and config modes the rows are TaskPanel's children; otherwise they are the view
-        // model's rows.
-        int childCount = (_isHelpMode || _isConfigMode) ? TaskPanel.Children.Count : _vm.Rows.Count;
+        // In help, config and archive modes the rows are TaskPanel's children; otherwise they are
+        // the view model's rows.
+        int childCount = (_isHelpMode || _isConfigMode || _isArchiveMode) ? TaskPanel.Children.Count : _vm.Rows.Count;
         double viewportHeight = TaskScroller.ViewportHeight;
         double extentHeight = TaskScroller.ExtentHeight;
 

@@ -3,6 +3,7 @@
  * ConfigService looks colour names up in.
  */
 using System;
+using System.Text.RegularExpressions;
 
 namespace tsk.Services;
 
@@ -37,9 +38,9 @@ public static class TagHelper
             {
                 tag = tagCandidate;
                 string tagWithHash = "#" + tagCandidate;
-                // Replace removes every occurrence of the "#tag" text, including earlier ones, and
-                // Trim only clears the ends.
-                text = input.Replace(tagWithHash, "").Trim();
+                // Every whole "#tag" word is removed, including earlier ones, but not a longer
+                // hashtag that starts with it; Trim only clears the ends.
+                text = Regex.Replace(input, Regex.Escape(tagWithHash) + @"(?!\S)", "").Trim();
             }
         }
 

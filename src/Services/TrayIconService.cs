@@ -2,9 +2,9 @@
  * Shows a notification-area icon through Shell_NotifyIcon and routes its mouse messages into the
  * owning WPF window's message hook. A double-click runs the restore callback, and releasing the
  * right button opens a WPF context menu with show and exit items at the cursor. Initialize needs a
- * window that already has a handle, and Dispose deletes the icon and removes the hook. _nid is
- * kept as a field because deleting the icon requires the same window handle and id that were used
- * to add it.
+ * window that already has a handle, and Dispose deletes the icon, destroys an icon handle loaded
+ * from the file and removes the hook. _nid is kept as a field because deleting the icon requires
+ * the same window handle and id that were used to add it.
  */
 using System;
 using System.Windows;
@@ -29,6 +29,9 @@ public class TrayIconService : IDisposable
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr LoadImage(IntPtr hInst, string name, uint type, int cx, int cy, uint fuLoad);
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -85,6 +88,7 @@ public class TrayIconService : IDisposable
     private Action? _onRestore;
     private Action? _onExit;
     private bool _initialized;
+    private bool _ownsIcon;
     private ContextMenu? _contextMenu;
 
     /// <summary>
@@ -140,6 +144,7 @@ public class TrayIconService : IDisposable
         {
             // 16x16 でロード
             IntPtr hIcon = LoadImage(IntPtr.Zero, iconPath, IMAGE_ICON, 16, 16, LR_LOADFROMFILE);
+            _ownsIcon = hIcon != IntPtr.Zero;
             if (hIcon != IntPtr.Zero)
                 return hIcon;
         }
@@ -204,6 +209,8 @@ public class TrayIconService : IDisposable
         if (_initialized)
         {
             Shell_NotifyIcon(NIM_DELETE, ref _nid);
+            // A handle loaded from the file is ours to destroy; the shared default icon is not.
+            if (_ownsIcon) DestroyIcon(_nid.hIcon);
             _initialized = false;
         }
         // The hook is removed even when the icon was never added.
