@@ -817,7 +817,7 @@ public partial class MainWindow : Window
                 var memoColor = ThemeMain.Color;
                 // Memo text uses the theme colour at a reduced alpha, worked out on each render so
                 // it follows theme changes.
-                var italicBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xB4, memoColor.R, memoColor.G, memoColor.B));
+                var memoBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xB4, memoColor.R, memoColor.G, memoColor.B));
                 var memoText = new TextBlock
                 {
                     Text = "📝 " + row.MemoText,
@@ -825,7 +825,7 @@ public partial class MainWindow : Window
                     FontSize = Math.Max(8, _fontSize - 1),
                     Padding = new Thickness(0, 0, 0, 1),
                     Margin = new Thickness(_fontSize * 2, 0, 0, 0),
-                    Foreground = italicBrush,
+                    Foreground = memoBrush,
                     Background = TransparentBrush
                 };
                 TaskPanel.Children.Add(memoText);
@@ -1110,16 +1110,16 @@ public partial class MainWindow : Window
         // The replacement template draws only a bordered panel. The StackPanel marked as items
         // host is where the menu items are laid out; without IsItemsHost the items would have
         // nowhere to go.
-        var presenter = new FrameworkElementFactory(typeof(Border));
-        presenter.SetValue(Border.BackgroundProperty, darkBg);
-        presenter.SetValue(Border.BorderBrushProperty, ThemeMain);
-        presenter.SetValue(Border.BorderThicknessProperty, new Thickness(1));
-        presenter.SetValue(Border.PaddingProperty, new Thickness(0, 4, 0, 4));
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetValue(Border.BackgroundProperty, darkBg);
+        border.SetValue(Border.BorderBrushProperty, ThemeMain);
+        border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        border.SetValue(Border.PaddingProperty, new Thickness(0, 4, 0, 4));
 
         var stackPanel = new FrameworkElementFactory(typeof(StackPanel));
         stackPanel.SetValue(StackPanel.IsItemsHostProperty, true);
-        presenter.AppendChild(stackPanel);
-        template.VisualTree = presenter;
+        border.AppendChild(stackPanel);
+        template.VisualTree = border;
         menu.Template = template;
 
         // Style for items
@@ -2136,17 +2136,17 @@ public partial class MainWindow : Window
         var font = (FontFamily)FindResource("TerminalFont");
         // At 14 px the number, date and creation columns are 35, 42 and 70 px wide.
         double numWidth = _fontSize * 2.5;
-        double checkWidth = _fontSize * 3;
-        double archiveColWidth = _fontSize * 5;
+        double dateWidth = _fontSize * 3;
+        double createdWidth = _fontSize * 5;
 
         AddConfigLine($"ARCHIVE ({_archiveList.Count}件)", font, ThemeMain);
         AddConfigLine("─────────────────────────────", font, ThemeMain);
 
-        var memoColor = ThemeMain.Color;
+        var themeColor = ThemeMain.Color;
         // Two alphas of the theme colour: the brighter for number, date and title, the fainter for
         // the creation date.
-        var archBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xC8, memoColor.R, memoColor.G, memoColor.B));
-        var archDimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x78, memoColor.R, memoColor.G, memoColor.B));
+        var archBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xC8, themeColor.R, themeColor.G, themeColor.B));
+        var archDimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x78, themeColor.R, themeColor.G, themeColor.B));
 
         for (int i = 0; i < _archiveList.Count; i++)
         {
@@ -2158,11 +2158,11 @@ public partial class MainWindow : Window
             // Col0: line number (2.5 chars)
             rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(numWidth, GridUnitType.Pixel) });
             // Col1: date (3 chars)
-            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(checkWidth, GridUnitType.Pixel) });
+            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(dateWidth, GridUnitType.Pixel) });
             // Col2: title (star)
             rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // Col3: created_at (5 chars, right aligned)
-            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(archiveColWidth, GridUnitType.Pixel) });
+            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(createdWidth, GridUnitType.Pixel) });
 
             var numText = new TextBlock
             {
@@ -2190,19 +2190,19 @@ public partial class MainWindow : Window
             rowGrid.Children.Add(dateText);
 
             // Col2: title + tag
-            var titleInline = new TextBlock
+            var titleText = new TextBlock
             {
                 FontFamily = font,
                 FontSize = _fontSize,
                 Padding = new Thickness(0, 1, 0, 1)
             };
 
-            var titleRuns = new System.Windows.Documents.Run
+            var titleRun = new System.Windows.Documents.Run
             {
                 Text = task.Title,
                 Foreground = archBrush
             };
-            titleInline.Inlines.Add(titleRuns);
+            titleText.Inlines.Add(titleRun);
 
             if (!string.IsNullOrEmpty(task.Tag))
             {
@@ -2212,11 +2212,11 @@ public partial class MainWindow : Window
                     Text = $" #{task.Tag}",
                     Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x80, tr, tg, tb))
                 };
-                titleInline.Inlines.Add(tagRun);
+                titleText.Inlines.Add(tagRun);
             }
 
-            Grid.SetColumn(titleInline, 2);
-            rowGrid.Children.Add(titleInline);
+            Grid.SetColumn(titleText, 2);
+            rowGrid.Children.Add(titleText);
 
             // Col3: created_at
             var createdText = new TextBlock
@@ -2393,7 +2393,7 @@ public partial class MainWindow : Window
                 var (r, g, b) = _configService.GetTagColor(tag);
                 var tagBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
 
-                var tagStr = new TextBlock
+                var tagText = new TextBlock
                 {
                     FontFamily = font,
                     FontSize = _fontSize,
@@ -2402,10 +2402,10 @@ public partial class MainWindow : Window
                 var numRun = new System.Windows.Documents.Run { Text = $"  {i + 1}. ", Foreground = ThemeMain };
                 var tagRun = new System.Windows.Documents.Run { Text = $"#{tag}", Foreground = tagBrush };
                 var colorRun = new System.Windows.Documents.Run { Text = $"  → {colorName}", Foreground = ThemeMain };
-                tagStr.Inlines.Add(numRun);
-                tagStr.Inlines.Add(tagRun);
-                tagStr.Inlines.Add(colorRun);
-                TaskPanel.Children.Add(tagStr);
+                tagText.Inlines.Add(numRun);
+                tagText.Inlines.Add(tagRun);
+                tagText.Inlines.Add(colorRun);
+                TaskPanel.Children.Add(tagText);
             }
         }
 
@@ -2482,7 +2482,7 @@ public partial class MainWindow : Window
         var (cr, cg, cb) = _configService.GetTagColor(tag);
         var tagColorBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(cr, cg, cb));
 
-        var titleStr = new TextBlock
+        var titleText = new TextBlock
         {
             FontFamily = font,
             FontSize = _fontSize,
@@ -2490,16 +2490,16 @@ public partial class MainWindow : Window
         };
         var titleRun = new System.Windows.Documents.Run { Text = $"色を選択: ", Foreground = ThemeMain };
         var tagRun = new System.Windows.Documents.Run { Text = $"#{tag}", Foreground = tagColorBrush };
-        titleStr.Inlines.Add(titleRun);
-        titleStr.Inlines.Add(tagRun);
-        TaskPanel.Children.Add(titleStr);
+        titleText.Inlines.Add(titleRun);
+        titleText.Inlines.Add(tagRun);
+        TaskPanel.Children.Add(titleText);
 
         AddConfigLine("─────────────────────────────", font, ThemeMain);
 
         for (int i = 0; i < TagHelper.Palette.Length; i++)
         {
             var (colorName, r, g, b) = TagHelper.Palette[i];
-            var bgBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+            var swatchBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
 
             var lineText = new TextBlock
             {
@@ -2509,7 +2509,7 @@ public partial class MainWindow : Window
             };
             // PadLeft(2) aligns one-digit and two-digit numbers.
             var numRun = new System.Windows.Documents.Run { Text = $"  {(i + 1).ToString().PadLeft(2)}. ", Foreground = ThemeMain };
-            var swatch = new System.Windows.Documents.Run { Text = "■ " + colorName, Foreground = bgBrush };
+            var swatch = new System.Windows.Documents.Run { Text = "■ " + colorName, Foreground = swatchBrush };
             lineText.Inlines.Add(numRun);
             lineText.Inlines.Add(swatch);
             TaskPanel.Children.Add(lineText);
@@ -2555,19 +2555,19 @@ public partial class MainWindow : Window
     private bool TryParseTime(string text, out int hour, out int minute)
     {
         hour = 0; minute = 0;
-        string half = "";
+        string digits = "";
         foreach (var ch in text)
         {
             if (ch >= '0' && ch <= '9')
-                half += ch;
+                digits += ch;
             // Full-width digits are mapped to their ASCII counterparts by offset.
             if (ch >= '\uFF10' && ch <= '\uFF19')
-                half += (char)(ch - '\uFF10' + '0');
+                digits += (char)(ch - '\uFF10' + '0');
         }
         // Support: "0900"/"18:30", "900", "8"
-        if (half.Length == 4 && int.TryParse(half.Substring(0, 2), out hour) && int.TryParse(half.Substring(2, 2), out minute) && hour >= 0 && hour <= 23 && minute >= 0 && minute <= 59) return true;
-        if (half.Length == 3 && int.TryParse(half.Substring(0, 1), out hour) && int.TryParse(half.Substring(1, 2), out minute) && hour >= 0 && hour <= 23 && minute >= 0 && minute <= 59) return true;
-        if (half.Length >= 1 && half.Length <= 2 && int.TryParse(half, out hour) && hour >= 0 && hour <= 23) { minute = 0; return true; }
+        if (digits.Length == 4 && int.TryParse(digits.Substring(0, 2), out hour) && int.TryParse(digits.Substring(2, 2), out minute) && hour >= 0 && hour <= 23 && minute >= 0 && minute <= 59) return true;
+        if (digits.Length == 3 && int.TryParse(digits.Substring(0, 1), out hour) && int.TryParse(digits.Substring(1, 2), out minute) && hour >= 0 && hour <= 23 && minute >= 0 && minute <= 59) return true;
+        if (digits.Length >= 1 && digits.Length <= 2 && int.TryParse(digits, out hour) && hour >= 0 && hour <= 23) { minute = 0; return true; }
         // The outputs are reset so a failed parse never leaves partial values.
         hour = 0; minute = 0;
         return false;
