@@ -1021,9 +1021,9 @@ public partial class MainWindow : Window
     /// because the title and check handlers mark their own clicks handled.
     /// </summary>
     private void Row_CursorMove(object sender, MouseButtonEventArgs e)
-        {
-            if (sender is not Grid rowGrid) return;
-            if (rowGrid.Tag is not DisplayRow row || row.Type != DisplayRow.RowType.Task || row.Task == null) return;
+    {
+        if (sender is not Grid rowGrid) return;
+        if (rowGrid.Tag is not DisplayRow row || row.Type != DisplayRow.RowType.Task || row.Task == null) return;
 
         for (int i = 0; i < _vm.Rows.Count; i++)
         {
@@ -1165,7 +1165,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrEmpty(row.Task.Tag))
                 lineText += $" #{row.Task.Tag}";
             Clipboard.SetText(lineText);
-            ShowAutoHideMessage($"✅ Line copied");
+            ShowAutoHideMessage("✅ Line copied");
         };
         menu.Items.Add(copyLineItem);
 
@@ -2488,7 +2488,7 @@ public partial class MainWindow : Window
             FontSize = _fontSize,
             Padding = new Thickness(0, 1, 0, 1)
         };
-        var titleRun = new System.Windows.Documents.Run { Text = $"色を選択: ", Foreground = ThemeMain };
+        var titleRun = new System.Windows.Documents.Run { Text = "色を選択: ", Foreground = ThemeMain };
         var tagRun = new System.Windows.Documents.Run { Text = $"#{tag}", Foreground = tagColorBrush };
         titleText.Inlines.Add(titleRun);
         titleText.Inlines.Add(tagRun);

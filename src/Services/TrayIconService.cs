@@ -179,7 +179,7 @@ public class TrayIconService : IDisposable
         if (_contextMenu == null || _window == null) return;
 
         // アクティブにしないとメニューが閉じない
-        SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(_window).Handle);
+        SetForegroundWindow(new WindowInteropHelper(_window).Handle);
 
         // カーソル位置（物理ピクセル）
         GetCursorPos(out var point);
